@@ -450,7 +450,7 @@ public class DownloadLauncher : MonoBehaviour
     {
         // A pause or quit cancels the downloader, which also raises completion; that must not
         // start a new download.
-        if (userPause && ConstData.threadStop)
+        if (userPause || ConstData.threadStop)
         {
             return;
         }
@@ -723,6 +723,7 @@ public class DownloadLauncher : MonoBehaviour
     /// </summary>
     void OnDownloadProgress(long currentFileSize, long totalFileSize, int percentageCompleted)
     {
+        this.currentFileSize = currentFileSize;
         if (lastTime.AddSeconds(1) <= DateTime.UtcNow)
         {
             downloadSpeed = (int)((currentFileSize - lastSize) / (DateTime.UtcNow - lastTime).TotalSeconds);

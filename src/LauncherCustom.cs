@@ -94,6 +94,7 @@ public class LauncherCustom : MonoBehaviour {
     }
 
     public void LoadUrlConfig() {
+        LaunchSettingsManager.Init(this);
         VersionsFileDownloadURL = ConstData.versionUrl;
         PatchesDirectoryURL = ConstData.host;
         Debug.Log("Change Url TO Target baseUrl");

@@ -8,8 +8,8 @@ namespace CrashJsonBuilder {
     /// </summary>
     public class Helper {
         public static void InitBasicStruct(JsonWriter w) {
-            // uid gets a property name but no value, so the next name follows immediately.
             w.WritePropertyName("uid");
+            w.Write(Util.GetDeviceUUID());
             w.WritePropertyName("version");
             w.Write(MainView.applicationVersion);
 
