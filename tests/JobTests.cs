@@ -122,7 +122,7 @@ public class JobTests
             Assert.Matches(@"^\d+\.\d\dMB/s \d\d:\d\d:\d\d$", view.speedAndLeftTimeText.text);
             Rig.RunUntil(() => Shown(view.installBtn));
             Assert.Equal(Text("Install"), view.installBtText.text);
-            Assert.Contains(rig.Requests, r => r.Contains("launcher/download {\"result\":\"success\""));
+            Rig.RunUntil(() => rig.Requests.Any(r => r.Contains("launcher/download {\"result\":\"success\"")));
         }
     }
 
@@ -134,7 +134,7 @@ public class JobTests
             rig.Server.BytesPerSecond = 100000;
             MainView view = rig.Start();
             string download = Path.Combine(rig.Root, "download");
-            Rig.RunUntil(() => Directory.Exists(download) && Directory.GetFiles(download).Length == 1 && new FileInfo(Directory.GetFiles(download)[0]).Length > 0);
+            Rig.RunUntil(() => view.curState == DownloadState.Downloading && Directory.GetFiles(download).Length == 1 && new FileInfo(Directory.GetFiles(download)[0]).Length > 0);
             Player.Command("click pauseBtn");
             Assert.True(Shown(view.startBtn));
             Player.RunUntil(() => false, 0.5);
@@ -207,8 +207,9 @@ public class JobTests
             System.Environment.SetEnvironmentVariable("UNITY_OPERATING_SYSTEM", "Windows 7 (6.1.7601) ");
             File.Move(Path.Combine(rig.Www, "hash.txt"), Path.Combine(rig.Www, "hash.bak"));
             MainView view = rig.Start();
-            Rig.RunUntil(() => Shown(view.tipView));
+            bool shown = Player.RunUntil(() => Shown(view.tipView), 20);
             System.Environment.SetEnvironmentVariable("UNITY_OPERATING_SYSTEM", null);
+            Assert.True(shown);
             ShowsTip(view, "ServerMaintain", "Exit", "Retry");
 
             File.Move(Path.Combine(rig.Www, "hash.bak"), Path.Combine(rig.Www, "hash.txt"));
@@ -232,7 +233,7 @@ public class JobTests
             File.Delete(Directory.GetFiles(Path.Combine(rig.Root, "download"))[0]);
             Player.Command("click installBtn");
             Rig.RunUntil(() => view.tipView.msgText.text == Text("InstallFail"));
-            Assert.Contains(rig.Requests, r => r.Contains("launcher/download {\"result\":\"error\",\"code\":\"600\",\"error\":\"File Not Found Error\"}"));
+            Rig.RunUntil(() => rig.Requests.Any(r => r.Contains("launcher/download {\"result\":\"error\",\"code\":\"600\",\"error\":\"File Not Found Error\"}")));
         }
     }
 

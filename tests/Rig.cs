@@ -81,7 +81,7 @@ public sealed class Rig : IDisposable
     public void Manifest(int force, params string[] hosts)
     {
         File.WriteAllText(Path.Combine(Www, "manifest.json"), "{\"title\":\"New version\",\"content\":\"Fixes\",\"is_force_update\":" + force +
-            ",\"update_info\":{\"hash\":\"" + Url + "hash.txt\",\"version\":\"" + Url + "versions.txt\",\"hosts\":[\"" + string.Join("\",\"", hosts) + "\"]}}");
+            ",\"update_info\":{\"hash\":\"" + Url + "hash.txt\",\"version\":\"" + Url + "versions.txt\",\"hosts\":[" + string.Join(",", hosts.Select(h => "\"" + h + "\"")) + "]}}");
     }
 
     /// <summary>An installed game at that version, as the install and patches leave it.</summary>
