@@ -1,6 +1,7 @@
 // Stand-in for the engine (UnityEngine): scene objects, components and behaviours with the engine's lifecycle.
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -140,6 +141,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
+        private static readonly ConcurrentDictionary<(Type, string), MethodInfo> messages = new ConcurrentDictionary<(Type, string), MethodInfo>();
         private bool awoken;
         internal bool enabledCalled;
         internal bool started;
@@ -195,7 +197,7 @@ namespace UnityEngine
         /// <summary>Calls a message method such as Update if this behaviour has one; an exception is logged, as the engine does.</summary>
         internal void Send(string message)
         {
-            MethodInfo m = GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+            MethodInfo m = messages.GetOrAdd((GetType(), message), key => key.Item1.GetMethod(key.Item2, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes));
             if (m == null) return;
             try
             {
