@@ -18,6 +18,7 @@ using Xunit;
 /// </summary>
 public sealed class Rig : IDisposable
 {
+    private const string Client = "#!/bin/sh\necho \"client started with: $*\"\n";
     public static readonly string PlayerDir = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("example", "bin"));
     public readonly string Root = Directory.CreateTempSubdirectory("player").FullName;
     public readonly string Www = Directory.CreateTempSubdirectory("www").FullName;
@@ -46,7 +47,7 @@ public sealed class Rig : IDisposable
         File.WriteAllText(Path.Combine(assets, "config64.json"), config);
         File.WriteAllText(Path.Combine(assets, "config32.json"), config);
 
-        Zip(Path.Combine(Www, "match.zip"), ("match.exe", "#!/bin/sh\necho \"client started with: $*\"\n"), ("match_Data/data.bin", new string('d', dataSize)), ("version", Encrypt("1.0.0")));
+        Zip(Path.Combine(Www, "match.zip"), ("match.exe", Client), ("match_Data/data.bin", new string('d', dataSize)), ("version", Encrypt("1.0.0")));
         string versions = string.Empty;
         for (int i = 0; i < int.Parse(newest.Split('.')[2]); i++)
         {
@@ -87,7 +88,7 @@ public sealed class Rig : IDisposable
     /// <summary>An installed game at that version, as the install and patches leave it.</summary>
     public void Install(string version)
     {
-        Zip(Path.Combine(Root, "game.zip"), ("match.exe", "#!/bin/sh\necho \"client started with: $*\"\n"), ("match_Data/data.bin", "d"), ("version", Encrypt(version)));
+        Zip(Path.Combine(Root, "game.zip"), ("match.exe", Client), ("match_Data/data.bin", "d"), ("version", Encrypt(version)));
         ZipFile.ExtractToDirectory(Path.Combine(Root, "game.zip"), Root);
         File.Delete(Path.Combine(Root, "game.zip"));
     }
