@@ -411,7 +411,10 @@ public class DownloadLauncher : MonoBehaviour
         }
         else if (ex.ToString().Contains("WebException"))
         {
-            mainView.ShowTipView("BadNet", () => { Application.Quit(); }, () => { OnContinueEvent(); }, "Exit", "Retry");
+            UnityThreadHelper.Dispatcher.Dispatch(() =>
+            {
+                mainView.ShowTipView("BadNet", () => { Application.Quit(); }, () => { OnContinueEvent(); }, "Exit", "Retry");
+            });
         }
         else
         {
@@ -506,6 +509,7 @@ public class DownloadLauncher : MonoBehaviour
         // Adds the handler each time this runs, so repeated installs report one exception several
         // times.
         ZIPCompressor.OnException += OnException;
+        bool extracted = false;
        
         if (!Directory.Exists(decompressPath))
         {
@@ -517,6 +521,7 @@ public class DownloadLauncher : MonoBehaviour
           
             //解压缩文件
             ZIPCompressor.ExtractZipFile(downloadPath + Path.DirectorySeparatorChar + compressFileName, null, decompressPath);
+            extracted = true;
 
         }
         catch (Exception ex)
@@ -539,9 +544,8 @@ public class DownloadLauncher : MonoBehaviour
         finally
         {
          
-            // The copy and handover run in finally, so they also follow a failed extraction unless
-            // the user paused.
-            if (!userPause)
+            // The copy and handover follow a successful extraction only, unless the user paused.
+            if (!userPause && extracted)
             {
                 Debug.Log("copy start >>>>>>>>FORM :" + decompressPath + "  TO->" + appPath);
                 //copy 文件

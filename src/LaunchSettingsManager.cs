@@ -50,8 +50,7 @@ public static class LaunchSettingsManager
             for(int i=0;i< xitems.Count; i++)
             {
                 XmlElement xl = xitems[i];
-                // Every element, the root included, must carry key and value attributes or this
-                // throws.
+                // Every element below the root must carry key and value attributes or this throws.
                 string key = xl.Attributes["key"].Value;
                 string value = xl.Attributes["value"].Value;
                 if (key == "PATCH_VERSION_URL")
@@ -94,14 +93,14 @@ public static class LaunchSettingsManager
     }
 
     /// <summary>
-    /// Returns the given node if it is an element, otherwise the elements found below it; it does
-    /// not descend into elements.
+    /// Returns the given node if it is an element below the root, otherwise the elements found below
+    /// it; it does not descend into those.
     /// </summary>
     static List<XmlElement> GetXmlElements(XmlNode xn)
     {
         List<XmlElement> items = new List<XmlElement>();
 
-        if (xn is XmlElement)
+        if (xn is XmlElement && xn != xn.OwnerDocument.DocumentElement)
         {
             items.Add((XmlElement)xn);
             return items;

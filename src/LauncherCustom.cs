@@ -484,8 +484,8 @@ public class LauncherCustom : MonoBehaviour {
         updateCheckingThread.Abort();
         m_launcher = null;
         Debug.LogError("RestartUpdate====");
-        StartUpdate();
         gameObject.SetActive(false);
+        StartUpdate();
     }
 
     /// <summary>

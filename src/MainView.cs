@@ -534,13 +534,14 @@ public class MainView : MonoBehaviour
         }
 
         // This counts consecutive calls with zero speed, not seconds; the 31st in a row pauses the
-        // download and offers Retry or Exit.
+        // download, offers Retry or Exit and starts the count again.
         if (speed == 0)
         {
             
             zeroSpeedTime++;
             if(zeroSpeedTime > 30)
             {
+                zeroSpeedTime = 0;
                 speedAndLeftTimeText.text = "--:--:--";
                 Debug.Log("download speed is 0,tip bad net");
                 OnPauseBtnClick();

@@ -193,6 +193,9 @@ public class JobTests
             Rig.RunUntil(() => Shown(view.tipView));
             ShowsTip(view, "UpdateFail", "downloadnow", "canceldownload");
             Rig.RunUntil(() => rig.Requests.Any(r => r.Contains("launcher/patchDownload {\"result\":\"error\",\"code\":\"600\",\"error\":\"localVersionCheckFailed\"}")));
+            Player.Command("click rightBtn");
+            Rig.RunUntil(() => Shown(view.tipView));
+            Assert.True(view.downloadLauncher.launcherCustom.gameObject.activeSelf);
             Player.Command("click leftBtn");
             Assert.False(File.Exists(Path.Combine(rig.Root, "version")));
             Rig.RunUntil(() => Shown(view.installBtn));
@@ -234,6 +237,8 @@ public class JobTests
             Player.Command("click installBtn");
             Rig.RunUntil(() => view.tipView.msgText.text == Text("InstallFail"));
             Rig.RunUntil(() => rig.Requests.Any(r => r.Contains("launcher/download {\"result\":\"error\",\"code\":\"600\",\"error\":\"File Not Found Error\"}")));
+            Player.RunUntil(() => false, 0.5);
+            Assert.False(view.patchBar.activeInHierarchy);
         }
     }
 
@@ -358,7 +363,7 @@ public class JobTests
         using (Rig rig = new Rig())
         {
             rig.Install("1.0.1");
-            File.WriteAllText(Path.Combine(rig.Root, ConstData.configFile), "<setting key=\"Argument\" value=\"from-xml\"/>");
+            File.WriteAllText(Path.Combine(rig.Root, ConstData.configFile), "<settings><setting key=\"Argument\" value=\"from-xml\"/></settings>");
             rig.Launch();
             rig.Saw("client started with: --LaunchArgs=from-xml");
         }

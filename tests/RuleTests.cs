@@ -67,6 +67,23 @@ public class RuleTests
         }
     }
 
+    [Fact]
+    public void CheckDiskSpace_CreditsTheBytesAlreadyDownloaded()
+    {
+        using (Rig rig = new Rig(dataSize: 10000000))
+        {
+            byte[] remote = File.ReadAllBytes(Path.Combine(rig.Www, "match.zip"));
+            string md5 = File.ReadAllText(Path.Combine(rig.Www, "hash.txt")).Split(',')[0];
+            Directory.CreateDirectory(Path.Combine(rig.Root, "download"));
+            File.WriteAllBytes(Path.Combine(rig.Root, "download", md5 + ".zip"), remote[..(remote.Length - 800000)]);
+            rig.Server.BytesPerSecond = 100000;
+            MainView view = rig.Start();
+            view.downloadLauncher.minDiskSpace = Util.GetDiskSpace() + 2;
+            Rig.RunUntil(() => view.installBtn.gameObject.activeInHierarchy);
+            Assert.False(view.tipView.gameObject.activeSelf);
+        }
+    }
+
     [Theory]
     [InlineData("<html>not a manifest</html>", "host", false, "unchanged")]
     [InlineData(null, "host", true, "http://localhost:1/")]
@@ -101,7 +118,7 @@ public class RuleTests
         using (Rig rig = new Rig())
         {
             Directory.SetCurrentDirectory(rig.Root);
-            if (xml != null) File.WriteAllText(ConstData.configFile, xml);
+            if (xml != null) File.WriteAllText(ConstData.configFile, "<settings>" + xml + "</settings>");
             ConstData.versionUrl = "unchanged";
             ConstData.useLocalFile = true;
             Assert.Equal(applied, LaunchSettingsManager.Init(new GameObject("settings").AddComponent<LauncherCustom>()));
@@ -147,6 +164,10 @@ public class RuleTests
             view.UpdateViewInfo(0.5f, "0.00MB/s --:--:--", 1, 2, 0);
             Assert.Equal(LanguageMgr.manager.GetTextByKey("BadNet"), view.tipView.msgText.text);
             Assert.True(view.startBtn.gameObject.activeSelf);
+            Player.Command("click rightBtn");
+            view.SetState(DownloadState.Downloading);
+            view.UpdateViewInfo(0.5f, "0.00MB/s --:--:--", 1, 2, 0);
+            Assert.False(view.tipView.gameObject.activeSelf);
         }
     }
 
