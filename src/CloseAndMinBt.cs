@@ -42,9 +42,8 @@ public class CloseAndMinBt : MonoBehaviour, IPointerExitHandler,IPointerDownHand
         if(disabled)
         {
             buttonBgImg.sprite = disableSp;
-            // Color channels clamp at 1, so these values give opaque white; the color is never
-            // restored, so it persists after leaving the disabled state.
-            buttonBgImg.color = new Color(255f,255f,255f,204f);
+            // The color is never restored, so it persists after leaving the disabled state.
+            buttonBgImg.color = new Color(1f,1f,1f,204f/255f);
         }
         else
         {
@@ -60,7 +59,7 @@ public class CloseAndMinBt : MonoBehaviour, IPointerExitHandler,IPointerDownHand
         if(disabled)
         {
             buttonBgImg.sprite = disableSp;
-            buttonBgImg.color = new Color(255f,255f,255f,204f);
+            buttonBgImg.color = new Color(1f,1f,1f,204f/255f);
         }
         else
         {

@@ -506,8 +506,8 @@ public class DownloadLauncher : MonoBehaviour
     private void DecompressDownloadZip()
     {
 
-        // Adds the handler each time this runs, so repeated installs report one exception several
-        // times.
+        // The handler is removed first, so repeated installs report each exception once.
+        ZIPCompressor.OnException -= OnException;
         ZIPCompressor.OnException += OnException;
         bool extracted = false;
        
@@ -825,7 +825,7 @@ public class DownloadLauncher : MonoBehaviour
         if (bRet && (length > 0))
         {
             var request = Util.GetRequest(uri);
-            ((HttpWebRequest)request).AddRange((int)(length - 10));
+            ((HttpWebRequest)request).AddRange(length - 10);
             response = request.GetResponse();
             if ((int)((HttpWebResponse)response).StatusCode != 206) //不是部分请求文件时说明已经改变
             {
@@ -945,8 +945,8 @@ public class DownloadLauncher : MonoBehaviour
 
     /// <summary>
     /// Finds the first line of the remote version list that contains the local version; more than
-    /// three lines after it means a full download instead of patching. With five lines and a match
-    /// at index 0, the index &gt; 0 test makes this false.
+    /// three lines after it means a full download instead of patching; no match means no full
+    /// download.
     /// </summary>
     public bool LocalVersionBehindMoreThen3()
     {
@@ -984,7 +984,7 @@ public class DownloadLauncher : MonoBehaviour
                 }
             }
 
-            if (patchesString.Length - index > 4 && index >0)
+            if (patchesString.Length - index > 4 && index >= 0)
             {
              
                 Debug.LogError("版本跨度大于3");

@@ -230,7 +230,9 @@ public class LauncherCustom : MonoBehaviour {
     private void OnApplicationQuit() {
         Debug.Log("OnApplicationQuit LaunchCustom");
         quitEvent.Set();
-        updateCheckingThread.Abort();
+        if (updateCheckingThread != null) {
+            updateCheckingThread.Abort();
+        }
 
         if (restart_when_closing == true) {
             Restart_Routine();
@@ -350,6 +352,8 @@ public class LauncherCustom : MonoBehaviour {
     }
 
     private void OnDownloadCompleted() {
+        // The next file's speed is measured from its own start.
+        lastSize = 0;
         UnityThreadHelper.Dispatcher.Dispatch(() => {
             bar.SetDirectly(0);
         });

@@ -65,7 +65,7 @@ public class MainView : MonoBehaviour
     private int winPosY;
     private const int GWL_STYLE = -16;          //改变窗体风格
     private const int SW_SHOWMINIMIZED = 2;     //窗口最小化
-    private const int WS_POPUP = 0x800000;
+    private const int WS_POPUP = unchecked((int)0x80000000);
     private const uint SWP_SHOWWINDOW = 0x0040; //显示窗口
     //---------------------for win window mode end ------------------------
 
@@ -375,7 +375,7 @@ public class MainView : MonoBehaviour
             // makes the close button ask ExitTip2.
             curState = DownloadState.DownloadDecompress;
             ///-------------------in install ,forbid exit app---------------
-            closeBtn.GetComponent<Image>().color = new Color(255f, 255f, 255f, 102f);
+            closeBtn.GetComponent<Image>().color = new Color(1f, 1f, 1f, 102f / 255f);
             loadingPanel.SetActive(true);
             installBtn.gameObject.SetActive(false);
             Util.tinyMsgHub.Publish<UserInstallMessage>(new UserInstallMessage());

@@ -31,8 +31,8 @@ public class JobTests
         using (Rig rig = new Rig())
         {
             rig.Launch();
-            rig.Saw("SetWindowLong 1 -16 0x800000");
-            rig.Saw("SetWindowPos 480,270 960x540 style 0x800000");
+            rig.Saw("SetWindowLong 1 -16 0x80000000 ");
+            rig.Saw("SetWindowPos 480,270 960x540 style 0x80000000");
         }
     }
 

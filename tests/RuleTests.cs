@@ -23,7 +23,7 @@ public class RuleTests
     [Theory]
     [InlineData("1.3", List, true)]
     [InlineData("1.4", List, false)]
-    [InlineData("1.1", List, false)]
+    [InlineData("1.1", List, true)]
     [InlineData("1.4", null, true)]
     public void LocalVersionBehindMoreThen3_WantsAFullDownloadPastThreePatches(string local, string list, bool expected)
     {
