@@ -358,7 +358,7 @@ public class DownloadLauncher : MonoBehaviour
     /// </summary>
     private void OnException(Exception ex)
     {
-        Debug.Log("exception==="+ex.Message.ToString());
+        Debug.Log("exception==="+ex.Message);
         if (!Util.IsNetOk())
         {
             Debug.Log("No Net Connect ！！！");
@@ -430,7 +430,7 @@ public class DownloadLauncher : MonoBehaviour
             switch (curState)
             {
                 case DownloadState.Downloading:
-                    NetworkController.manager.SendDataToServerWithParam(ConstData.launcherDownload, new NetworkController.NetData("error", "600", ex.Message.ToString()));
+                    NetworkController.manager.SendDataToServerWithParam(ConstData.launcherDownload, new NetworkController.NetData("error", "600", ex.Message));
                     break;
 
                 case DownloadState.DownloadDecompress:
@@ -438,11 +438,11 @@ public class DownloadLauncher : MonoBehaviour
                     break;
 
                 case DownloadState.DownloadFinish:
-                    NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatch, new NetworkController.NetData("error", "600", ex.Message.ToString()));
+                    NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatch, new NetworkController.NetData("error", "600", ex.Message));
                     break;
                  
                 case DownloadState.StartUpdater:
-                    NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatch, new NetworkController.NetData("error", "600", ex.Message.ToString()));
+                    NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatch, new NetworkController.NetData("error", "600", ex.Message));
                     break;
             }
         });
@@ -827,7 +827,7 @@ public class DownloadLauncher : MonoBehaviour
             var request = Util.GetRequest(uri);
             ((HttpWebRequest)request).AddRange(length - 10);
             response = request.GetResponse();
-            if ((int)((HttpWebResponse)response).StatusCode != 206) //不是部分请求文件时说明已经改变
+            if (((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent) //不是部分请求文件时说明已经改变
             {
                 if (Directory.Exists(downloadPath))
                 {
@@ -1002,8 +1002,7 @@ public class DownloadLauncher : MonoBehaviour
         {
             // The version file is stored encrypted; line breaks are removed before decrypting.
             string tmp = File.ReadAllText(appPath + Path.DirectorySeparatorChar + "version").Replace("\n", string.Empty).Replace("\r", string.Empty);
-            string tmp2 = Rijndael.Decrypt(tmp, SettingsManager.PATCH_VERSION_ENCRYPTION_PASSWORD);
-            return tmp2;
+            return Rijndael.Decrypt(tmp, SettingsManager.PATCH_VERSION_ENCRYPTION_PASSWORD);
 
         }
         catch (Exception ex)

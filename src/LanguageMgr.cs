@@ -53,7 +53,7 @@ public class LanguageMgr : MonoBehaviour {
 
         // Listeners are notified here and again by SwitchLanguage, so they must tolerate receiving
         // the same language twice.
-        Util.tinyMsgHub.Publish<ChangeLanguageMsg>((new ChangeLanguageMsg((LanguageType) idx)));
+        Util.tinyMsgHub.Publish<ChangeLanguageMsg>(new ChangeLanguageMsg((LanguageType) idx));
         SwitchLanguage((LanguageType) idx);
     }
 

@@ -150,10 +150,10 @@ public class MainView : MonoBehaviour
             // On 64-bit, the manifest is fetched first, then an available host is chosen, then the
             // upgrade prompt is shown; either failure offers the main page and quits.
             StartCoroutine(hepe.FetchManiInfo(ConstData.serverManiUrl,
-            new Util.NoneParamFunction(() => {
-                StartCoroutine(hepe.GetAvailiableHost(new Util.NoneParamFunction(() => {
+            () => {
+                StartCoroutine(hepe.GetAvailiableHost(() => {
                     StartCoroutine(PopedUpgradePrompt());
-                }), new Util.NoneParamFunction(() => {
+                }, () => {
                     ShowTipView("BadNet", () =>
                     {
                         Application.OpenURL(ConstData.lanveviaMainPage);
@@ -162,8 +162,8 @@ public class MainView : MonoBehaviour
                     {
                         Application.Quit();
                     }, "Confirm", "Exit");
-                })));
-            }), new Util.NoneParamFunction(() => {
+                }));
+            }, () => {
                 ShowTipView("BadNet", () =>
                 {
                     Application.OpenURL(ConstData.lanveviaMainPage);
@@ -172,7 +172,7 @@ public class MainView : MonoBehaviour
                 {
                     Application.Quit();
                 }, "Confirm", "Exit");
-            })
+            }
             )
             );
         }
@@ -337,7 +337,7 @@ public class MainView : MonoBehaviour
         // Replacing the whole style with WS_POPUP removes the frame and caption; SetWindowPos then
         // reapplies the size and position and shows the window.
         SetWindowLong(hwnd, GWL_STYLE, WS_POPUP);
-        bool result = SetWindowPos(hwnd, 0, winPosX, winPosY, winWidth, winHeight, SWP_SHOWWINDOW);
+        SetWindowPos(hwnd, 0, winPosX, winPosY, winWidth, winHeight, SWP_SHOWWINDOW);
     }
     private void CheckHideLanguageView()
     {

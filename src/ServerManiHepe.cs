@@ -20,14 +20,14 @@ public class ServerManiHepe {
                 ConstData.upgradeContent = (string) data["content"];
                 ConstData.isForceUpdata = ((int) data["is_force_update"] > 0);
 
-                ConstData.hashUrl = (string) ((JsonData) data["update_info"])["hash"];
-                ConstData.versionUrl = (string) ((JsonData) data["update_info"])["version"];
+                ConstData.hashUrl = (string) data["update_info"]["hash"];
+                ConstData.versionUrl = (string) data["update_info"]["version"];
 
                 hosts = new List<string>();
 
                 // Replaces the host list on every successful parse, so hosts stays null until a
                 // manifest is read.
-                foreach (JsonData h in (System.Collections.IEnumerable) data["update_info"]["hosts"]) {
+                foreach (JsonData h in data["update_info"]["hosts"]) {
                     hosts.Add((string) h);
                 }
 
