@@ -146,12 +146,12 @@ public class MainView : MonoBehaviour
         }
         else
         {
-            ServerManiHepe hepe = new ServerManiHepe();
+            ServerManiHelper helper = new ServerManiHelper();
             // On 64-bit, the manifest is fetched first, then an available host is chosen, then the
             // upgrade prompt is shown; either failure offers the main page and quits.
-            StartCoroutine(hepe.FetchManiInfo(ConstData.serverManiUrl,
+            StartCoroutine(helper.FetchManiInfo(ConstData.serverManiUrl,
             () => {
-                StartCoroutine(hepe.GetAvailiableHost(() => {
+                StartCoroutine(helper.GetAvailiableHost(() => {
                     StartCoroutine(PopedUpgradePrompt());
                 }, () => {
                     ShowTipView("BadNet", () =>

@@ -88,7 +88,7 @@ public class RuleTests
     [InlineData("<html>not a manifest</html>", "host", false, "unchanged")]
     [InlineData(null, "host", true, "http://localhost:1/")]
     [InlineData("", "fail", true, "unchanged")]
-    public void ServerManiHepe_MalformedManifestNoHostAnsweringAndNoHosts(string manifest, string outcome, bool hasInfo, string host)
+    public void ServerManiHelper_MalformedManifestNoHostAnsweringAndNoHosts(string manifest, string outcome, bool hasInfo, string host)
     {
         using (Rig rig = new Rig())
         {
@@ -97,10 +97,10 @@ public class RuleTests
             else File.WriteAllText(Path.Combine(rig.Www, "manifest.json"), manifest);
             ConstData.host = "unchanged";
             MonoBehaviour runner = new GameObject("runner").AddComponent<MonoBehaviour>();
-            ServerManiHepe hepe = new ServerManiHepe();
+            ServerManiHelper helper = new ServerManiHelper();
             string seen = null;
-            runner.StartCoroutine(hepe.FetchManiInfo(rig.Url + "manifest.json", () =>
-                runner.StartCoroutine(hepe.GetAvailiableHost(() => seen = "host", () => seen = "fail")), () => seen = "fetch failed"));
+            runner.StartCoroutine(helper.FetchManiInfo(rig.Url + "manifest.json", () =>
+                runner.StartCoroutine(helper.GetAvailiableHost(() => seen = "host", () => seen = "fail")), () => seen = "fetch failed"));
             Rig.RunUntil(() => seen != null);
             Assert.Equal(outcome, seen);
             Assert.Equal(hasInfo, ConstData.hasInfoFromServer);

@@ -5,7 +5,7 @@ using SmartHTTP;
 using UnityEngine;
 using UnityEngine.Networking;
 
-public class ServerManiHepe {
+public class ServerManiHelper {
     public List<String> hosts;
 
 
