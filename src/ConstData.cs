@@ -32,7 +32,7 @@ public static class ConstData
     public static bool hasInfoFromServer = false;
     public static string upgradeTitle = string.Empty;
     public static string upgradeContent = string.Empty;
-    public static bool isForceUpdata = false;
+    public static bool isForceUpdate = false;
     public static bool useLocalFile = true;
     public static bool threadStop = false;
 

@@ -52,7 +52,7 @@ public class DownloadLauncher : MonoBehaviour
     private long curDownloadedSize;
 
     System.Threading.Thread decompressThread;
-    long zipedFileLength;
+    long zippedFileLength;
     ActionThread downloadThread;
 
     public void InitSetting()
@@ -736,7 +736,7 @@ public class DownloadLauncher : MonoBehaviour
             UnityThreadHelper.Dispatcher.Dispatch(() =>
             {
                 float download = percentageCompleted / 100f;
-                string tip = Util.GetSpeedTipString(downloadSpeed) + " " + Util.GetLefttimeStirng(totalFileSize - lastSize, downloadSpeed);
+                string tip = Util.GetSpeedTipString(downloadSpeed) + " " + Util.GetLeftTimeString(totalFileSize - lastSize, downloadSpeed);
 
                 mainView.UpdateViewInfo(download, tip, currentFileSize, totalFileSize, downloadSpeed);
 
@@ -894,10 +894,10 @@ public class DownloadLauncher : MonoBehaviour
             if (0 == secondCount % freshSpaceTime && needCheck && curState == DownloadState.DownloadDecompress)//检测磁盘剩余空间
             {
                 diskSpace = Util.GetDiskSpace();
-                zipedFileLength = Util.GetDirectoryLength(decompressPath);
+                zippedFileLength = Util.GetDirectoryLength(decompressPath);
                 // Space already taken by extracted files counts as available, because the total
                 // install size was already accounted for in minDiskSpace.
-                if ((ulong)zipedFileLength / 1000000 + diskSpace < minDiskSpace)
+                if ((ulong)zippedFileLength / 1000000 + diskSpace < minDiskSpace)
                 {
                     needCheck = false;
                     mainView.OnPauseBtnClick();
@@ -938,7 +938,7 @@ public class DownloadLauncher : MonoBehaviour
         if (File.Exists(appPath + Path.DirectorySeparatorChar + ConstData.launchAppName) &&
             File.Exists(appPath + Path.DirectorySeparatorChar + "version"))
         {
-            return LocalVersionBehindMoreThen3();
+            return LocalVersionBehindMoreThan3();
         }
         return true;
     }
@@ -948,7 +948,7 @@ public class DownloadLauncher : MonoBehaviour
     /// three lines after it means a full download instead of patching; no match means no full
     /// download.
     /// </summary>
-    public bool LocalVersionBehindMoreThen3()
+    public bool LocalVersionBehindMoreThan3()
     {
         if (!File.Exists(appPath + Path.DirectorySeparatorChar + "version"))
         {
@@ -970,7 +970,7 @@ public class DownloadLauncher : MonoBehaviour
         {
             return true;
         }
-        Debug.LogError("LocalVersionBehindMoreThen3:=" + data);
+        Debug.LogError("LocalVersionBehindMoreThan3:=" + data);
 
         int index = -1;
         if (!string.IsNullOrEmpty(data))

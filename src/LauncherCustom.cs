@@ -65,7 +65,7 @@ public class LauncherCustom : MonoBehaviour {
     /// Set only when the patcher signals that a patch is starting. It decides whether success is
     /// reported before launch and whether quitting kills the process.
     /// </summary>
-    private bool sendStardPatch = false;
+    private bool sendStartPatch = false;
 
     [Header("GUI Components")]
     public ProgressBarCustom bar;
@@ -205,13 +205,13 @@ public class LauncherCustom : MonoBehaviour {
     private void OnIncreaseDetailProgressBar() {
         UnityThreadHelper.Dispatcher.Dispatch(() => {
             bar.PerformStep();
-            // GetPrecent is a fraction, for example 0.456 shows as "45.6%".
-            bar.ShowPatchState( LanguageMgr.manager.GetTextByKey("Updating") + " " + (bar.GetPrecent() * 100).ToString("0.0") + "%");
+            // GetPercent is a fraction, for example 0.456 shows as "45.6%".
+            bar.ShowPatchState( LanguageMgr.manager.GetTextByKey("Updating") + " " + (bar.GetPercent() * 100).ToString("0.0") + "%");
         });
     }
     private void OnSendStartData() {
         UnityThreadHelper.Dispatcher.Dispatch(() => {
-            sendStardPatch = true;
+            sendStartPatch = true;
             NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatchDownload,new NetData("start","200",string.Empty));
         });
     }
@@ -219,7 +219,7 @@ public class LauncherCustom : MonoBehaviour {
     private void OnSetDetailProgressBar(int min, int max) {
         UnityThreadHelper.Dispatcher.Dispatch(() => {
             bar.Reset(min,max);
-            bar.ShowPatchState(LanguageMgr.manager.GetTextByKey("Updating")+" " + (bar.GetPrecent() * 100).ToString("0.0") + "%");
+            bar.ShowPatchState(LanguageMgr.manager.GetTextByKey("Updating")+" " + (bar.GetPercent() * 100).ToString("0.0") + "%");
         });
     }   
 
@@ -238,7 +238,7 @@ public class LauncherCustom : MonoBehaviour {
             Restart_Routine();
         }
 
-        if (!sendStardPatch) {
+        if (!sendStartPatch) {
             Process.GetCurrentProcess().Kill();
         }
     }
@@ -319,7 +319,7 @@ public class LauncherCustom : MonoBehaviour {
             Debug.Log("Enter Game");
             // The two success reports are chained, and the client starts only after the second one
             // completes.
-            if(sendStardPatch) {
+            if(sendStartPatch) {
                 NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatchDownload,new NetData("success","200",string.Empty), ()=>{
                     NetworkController.manager.SendDataToServerWithParam(ConstData.launcherPatch,new NetData("success","200",string.Empty),()=> {                        
                         NetworkController.manager.StartCoroutine(DelayRun());           

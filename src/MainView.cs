@@ -151,8 +151,8 @@ public class MainView : MonoBehaviour
             // upgrade prompt is shown; either failure offers the main page and quits.
             StartCoroutine(helper.FetchManiInfo(ConstData.serverManiUrl,
             () => {
-                StartCoroutine(helper.GetAvailiableHost(() => {
-                    StartCoroutine(PopedUpgradePrompt());
+                StartCoroutine(helper.GetAvailableHost(() => {
+                    StartCoroutine(PopUpgradePrompt());
                 }, () => {
                     ShowTipView("BadNet", () =>
                     {
@@ -177,7 +177,7 @@ public class MainView : MonoBehaviour
             );
         }
     }
-    IEnumerator PopedUpgradePrompt()
+    IEnumerator PopUpgradePrompt()
     {
         // Without server info the custom launcher takes over entirely and this prompt never shows.
         if(ConstData.hasInfoFromServer == false)
@@ -217,7 +217,7 @@ public class MainView : MonoBehaviour
             yield break;
             
         }
-        upgradeDialog.Show(ConstData.upgradeTitle, ConstData.upgradeContent, ConstData.isForceUpdata);
+        upgradeDialog.Show(ConstData.upgradeTitle, ConstData.upgradeContent, ConstData.isForceUpdate);
         // Polls each frame until the dialog sets a non-negative result; 0 means upgrade, and
         // anything else continues without it.
         yield return new WaitUntil(() => upgradeDialog.result >= 0);

@@ -59,7 +59,7 @@ public class ProgressBarCustom : MonoBehaviour {
         }
     }
 
-    public float GetPrecent() {
+    public float GetPercent() {
         return inner.value;
     }
     

@@ -18,7 +18,7 @@ public class ServerManiHelper {
             try {
                 ConstData.upgradeTitle = (string) data["title"];
                 ConstData.upgradeContent = (string) data["content"];
-                ConstData.isForceUpdata = ((int) data["is_force_update"] > 0);
+                ConstData.isForceUpdate = ((int) data["is_force_update"] > 0);
 
                 ConstData.hashUrl = (string) data["update_info"]["hash"];
                 ConstData.versionUrl = (string) data["update_info"]["version"];
@@ -46,7 +46,7 @@ public class ServerManiHelper {
     /// Picks the first host answering HEAD with a 2xx code; without manifest info it reports
     /// success without choosing a host.
     /// </summary>
-    public System.Collections.IEnumerator GetAvailiableHost(Util.NoneParamFunction cb, Util.NoneParamFunction failCb) {
+    public System.Collections.IEnumerator GetAvailableHost(Util.NoneParamFunction cb, Util.NoneParamFunction failCb) {
         if (!ConstData.hasInfoFromServer) {
             cb();
             yield break;

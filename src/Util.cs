@@ -172,7 +172,7 @@ public static class Util
     /// <summary>
     /// Time left as hh:mm:ss, or "--:--:--" while the speed is 0.
     /// </summary>
-    public static string GetLefttimeStirng(long leftSize, int speed)
+    public static string GetLeftTimeString(long leftSize, int speed)
     {
         if (speed <= 0)
         {

@@ -25,11 +25,11 @@ public class RuleTests
     [InlineData("1.4", List, false)]
     [InlineData("1.1", List, true)]
     [InlineData("1.4", null, true)]
-    public void LocalVersionBehindMoreThen3_WantsAFullDownloadPastThreePatches(string local, string list, bool expected)
+    public void LocalVersionBehindMoreThan3_WantsAFullDownloadPastThreePatches(string local, string list, bool expected)
     {
         using (Rig rig = new Rig())
         {
-            Assert.Equal(expected, Launcher(rig, local, list).LocalVersionBehindMoreThen3());
+            Assert.Equal(expected, Launcher(rig, local, list).LocalVersionBehindMoreThan3());
         }
     }
 
@@ -100,7 +100,7 @@ public class RuleTests
             ServerManiHelper helper = new ServerManiHelper();
             string seen = null;
             runner.StartCoroutine(helper.FetchManiInfo(rig.Url + "manifest.json", () =>
-                runner.StartCoroutine(helper.GetAvailiableHost(() => seen = "host", () => seen = "fail")), () => seen = "fetch failed"));
+                runner.StartCoroutine(helper.GetAvailableHost(() => seen = "host", () => seen = "fail")), () => seen = "fetch failed"));
             Rig.RunUntil(() => seen != null);
             Assert.Equal(outcome, seen);
             Assert.Equal(hasInfo, ConstData.hasInfoFromServer);
@@ -179,7 +179,7 @@ public class RuleTests
         bar.inner = go.AddComponent<Slider>();
         bar.statusText = go.AddComponent<Text>();
         bar.Reset(0, 4);
-        float[] seen = Enumerable.Range(0, 4).Select(i => { bar.PerformStep(); return bar.GetPrecent(); }).ToArray();
+        float[] seen = Enumerable.Range(0, 4).Select(i => { bar.PerformStep(); return bar.GetPercent(); }).ToArray();
         Player.Clear();
         Assert.Equal(new[] { 0f, 0.25f, 0.5f, 1f }, seen);
     }
@@ -187,8 +187,8 @@ public class RuleTests
     [Fact]
     public void Util_TimeLeftSizesAndBitness()
     {
-        Assert.Equal("01:02:05", Util.GetLefttimeStirng(3725L * 2000, 2000));
-        Assert.Equal("--:--:--", Util.GetLefttimeStirng(1000, 0));
+        Assert.Equal("01:02:05", Util.GetLeftTimeString(3725L * 2000, 2000));
+        Assert.Equal("--:--:--", Util.GetLeftTimeString(1000, 0));
         Assert.Equal("12.34MB", Util.GetFileLengthTipString(12939428));
         Assert.Equal("1.50MB/s", Util.GetSpeedTipString(1572864));
         Assert.Equal(0UL, Util.SubTwoUlong(2, 3));
