@@ -52,7 +52,7 @@ public class DownloadLauncher : MonoBehaviour
     private long curDownloadedSize;
 
     System.Threading.Thread decompressThread;
-    long zippedFileLength;
+    long decompressedFileLength;
     ActionThread downloadThread;
 
     public void InitSetting()
@@ -894,10 +894,10 @@ public class DownloadLauncher : MonoBehaviour
             if (0 == secondCount % freshSpaceTime && needCheck && curState == DownloadState.DownloadDecompress)//检测磁盘剩余空间
             {
                 diskSpace = Util.GetDiskSpace();
-                zippedFileLength = Util.GetDirectoryLength(decompressPath);
+                decompressedFileLength = Util.GetDirectoryLength(decompressPath);
                 // Space already taken by extracted files counts as available, because the total
                 // install size was already accounted for in minDiskSpace.
-                if ((ulong)zippedFileLength / 1000000 + diskSpace < minDiskSpace)
+                if ((ulong)decompressedFileLength / 1000000 + diskSpace < minDiskSpace)
                 {
                     needCheck = false;
                     mainView.OnPauseBtnClick();
