@@ -270,6 +270,8 @@ public class JobTests
             rig.Server.BytesPerSecond = 20000;
             rig.Launch();
             rig.Saw("Begin Download");
+            // Progress is shown only after the dispatched Downloading state, which the close button reads.
+            rig.Shows("B/s ");
             rig.Type("click closeBtn");
             rig.Shows("tipText \"正在下载，确定要退出吗？\"");
             rig.Type("click leftBtn");
